@@ -12,13 +12,13 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace ClassLibrary1.Tests
+namespace GallaVia.Tests
 {
     public class OpenMp3PlayerTests : IDisposable
     {
         const string Name = "mp3player";
         const string KeyPath = "SOFTWARE\\VelreRoEducation\\VelreRoEducation";
-        // tests/ClassLibrary1.Tests/bin/<configuration>/net48/ -> stubs/mp3player, built by the README's test command
+        // tests/GallaVia.Tests/bin/<configuration>/net48/ -> stubs/mp3player, built by the README's test command
         static readonly string PlayerPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", Name));
 
         public void Dispose()
