@@ -24,8 +24,6 @@ namespace GallaVia
 
         static Thread thrRecv;
 
-        private static UdpClient udpcSend;
-
         /// <summary>
         /// 启动socket监听
         /// </summary>
@@ -176,8 +174,6 @@ namespace GallaVia
 
                 foreach (string regvalue in software.GetValueNames())
                 {
-                    string vlue = regvalue.Split('_')[0];
-
                     if (regvalue.IndexOf("Width") >= 0)
                     {
                         //1920*1080
